@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace NotarisSetup
+{
+    public partial class App : Application
+    {
+    }
+}
