@@ -154,8 +154,8 @@ public sealed class AppSetting
 public sealed class EnvironmentRequirementsChecker
 {
     public const string DotNetSdkVersion = "10.0.301";
-    public const string DotNetSdkX64DownloadUrl = "http://downloads.example/notaris/net/dotnet-sdk-10.0.301-win-x64.exe";
-    public const string DotNetSdkArm64DownloadUrl = "http://downloads.example/notaris/net/dotnet-sdk-10.0.301-win-arm64.exe";
+    public const string DotNetSdkX64DownloadUrl = "https://downloads.example/notaris/net/dotnet-sdk-10.0.301-win-x64.exe";
+    public const string DotNetSdkArm64DownloadUrl = "https://downloads.example/notaris/net/dotnet-sdk-10.0.301-win-arm64.exe";
 
     private const string NotarisDirectory = @"C:\Notaris";
     private const string RepertoriumIniPath = @"C:\Notaris\repertorium.ini";
