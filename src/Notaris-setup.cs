@@ -205,7 +205,7 @@ public sealed class EnvironmentRequirementsChecker
 
         if (await HasRequiredDotNetSdkAsync())
         {
-            return CreateDotNetRequirement(true, "Wykryto wymagany zestaw .NET SDK 10.0.301.");
+            return CreateDotNetRequirement(true, $"Wykryto wymagany zestaw .NET SDK {DotNetSdkVersion}.");
         }
 
         try
@@ -213,10 +213,10 @@ public sealed class EnvironmentRequirementsChecker
             var installerPath = Path.Combine(Path.GetTempPath(), $"dotnet-sdk-{DotNetSdkVersion}-win-{architecture}.exe");
             File.Delete(installerPath);
 
-            reportProgress?.Invoke("Pobieranie .NET SDK 10.0.301.");
+            reportProgress?.Invoke($"Pobieranie .NET SDK {DotNetSdkVersion}.");
             await DownloadFileAsync(downloadUrl, installerPath);
 
-            reportProgress?.Invoke("Instalowanie .NET SDK 10.0.301.");
+            reportProgress?.Invoke($"Instalowanie .NET SDK {DotNetSdkVersion}.");
 
             var installExitCode = await RunDotNetInstallerAsync(installerPath);
 
@@ -227,10 +227,10 @@ public sealed class EnvironmentRequirementsChecker
 
             if (!await HasRequiredDotNetSdkAsync())
             {
-                return CreateDotNetRequirement(false, "Wymagany zestaw .NET SDK 10.0.301 nie jest dostępny po instalacji.", downloadUrl);
+                return CreateDotNetRequirement(false, $"Wymagany zestaw .NET SDK {DotNetSdkVersion} nie jest dostępny po instalacji.", downloadUrl);
             }
 
-            return CreateDotNetRequirement(true, "Zainstalowano .NET SDK 10.0.301.");
+            return CreateDotNetRequirement(true, $"Zainstalowano .NET SDK {DotNetSdkVersion}.");
         }
         catch (Exception ex) when (ex is HttpRequestException or IOException or InvalidOperationException or InvalidDataException or TaskCanceledException)
         {
