@@ -13,7 +13,7 @@ namespace NotarisSetup
             DbNameInput.Text = credentials.DbName;
             PortInput.Text = credentials.Port.ToString();
             UseDefaultCredentialsInput.IsChecked = credentials.UseDefaultCredentials;
-            UserIdInput.Text = credentials.UseDefaultCredentials ? "admin" : credentials.UserID;
+            UserIdInput.Text = credentials.UseDefaultCredentials ? AppSetting.DefaultDbUserId : credentials.UserID;
             PasswordInput.Password = credentials.Password;
 
             // Setting IsChecked only raises Checked when it changes to true, so this call also
@@ -67,7 +67,7 @@ namespace NotarisSetup
                 ServerIP = ServerIpInput.Text.Trim(),
                 DbName = DbNameInput.Text.Trim(),
                 Port = port,
-                UserID = useDefaultCredentials ? "admin" : UserIdInput.Text.Trim(),
+                UserID = useDefaultCredentials ? AppSetting.DefaultDbUserId : UserIdInput.Text.Trim(),
                 Password = useDefaultCredentials ? "<default-password>" : PasswordInput.Password,
                 UseDefaultCredentials = useDefaultCredentials
             };
@@ -90,7 +90,7 @@ namespace NotarisSetup
             // Unchecking leaves "admin" and the empty password in place.
             if (useDefaultCredentials)
             {
-                UserIdInput.Text = "admin";
+                UserIdInput.Text = AppSetting.DefaultDbUserId;
                 PasswordInput.Password = string.Empty;
             }
         }
